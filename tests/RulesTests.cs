@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 namespace SolriLio {
@@ -14,6 +15,9 @@ namespace SolriLio {
         internal static void Init() {
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
+            // on .NET 10 a synchronous HttpWebRequest waits on async work, which starves a thread
+            // pool that grows slowly: Finder.Scan's 64 probes at once get their threads at once
+            ThreadPool.SetMinThreads(160, 160);
         }
     }
 
