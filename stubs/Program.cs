@@ -2,17 +2,28 @@
 // It serves, from the files beside it, what SolriLio asks of a device: /api/info (info.json),
 // /data/playlist.csv, /logos.json, the websocket /ws with its state (state.json), and the mDNS
 // answer for _cyviro._tcp.local. POST /say sends its body to every open /ws connection.
-// Run it from this folder.
+// HTTPS on port 443 answers for radio-browser.info (stations.json) and the iTunes Search API
+// (songs.json), with a certificate for their names made at each start. Run it from this folder.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
-builder.WebHost.ConfigureKestrel(k => k.ListenAnyIP(80));
+// self-signed; its PEM goes to cert.pem beside the program, which stubs/netns hands on as
+// SSL_CERT_FILE
+var req = new CertificateRequest("CN=SolriLio stand-in", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+var san = new SubjectAlternativeNameBuilder();
+foreach (var n in new[] { "all.api.radio-browser.info", "de1.api.radio-browser.info", "fi1.api.radio-browser.info", "itunes.apple.com" }) san.AddDnsName(n);
+req.CertificateExtensions.Add(san.Build());
+var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "cert.pem"), cert.ExportCertificatePem());
+builder.WebHost.ConfigureKestrel(k => { k.ListenAnyIP(80); k.ListenAnyIP(443, l => l.UseHttps(cert)); });
 var app = builder.Build();
 var sockets = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
 
@@ -55,6 +66,22 @@ app.Map("/ws", async (HttpContext c) => {
 app.MapPost("/say", async (HttpContext c) => {
     var text = await new StreamReader(c.Request.Body).ReadToEndAsync();
     foreach (var ws in sockets.Keys) await Send(ws, text);
+});
+
+// radio-browser.info: its stations by url, or a search by name
+IEnumerable<JsonNode> Stations() => JsonNode.Parse(File.ReadAllText("stations.json")).AsArray();
+app.MapGet("/json/stations/byurl", (string url) => Stations().Where(s => (string)s["url"] == url));
+app.MapGet("/json/stations/search", (string name, int limit, string order, bool reverse, bool hidebroken) => {
+    var found = Stations().Where(s => ((string)s["name"]).Contains(name, StringComparison.OrdinalIgnoreCase) && !(hidebroken && (int)s["lastcheckok"] == 0));
+    return (reverse ? found.OrderByDescending(s => (double)s[order]) : found.OrderBy(s => (double)s[order])).Take(limit);
+});
+
+// the iTunes Search API: the songs in whose artist and track name every word of the term stands
+app.MapGet("/search", (string term, int limit) => {
+    var words = term.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    var results = JsonNode.Parse(File.ReadAllText("songs.json")).AsArray()
+        .Where(s => words.All(w => ((string)s["artistName"] + " " + (string)s["trackName"]).Contains(w, StringComparison.OrdinalIgnoreCase))).Take(limit).ToList();
+    return new { resultCount = results.Count, results };
 });
 
 // mDNS: a PTR question for _cyviro._tcp.local gets a PTR answer sent to the asker's own address
